@@ -5,7 +5,7 @@ namespace BeastRunes.Patches
 {
     public static class GoldenHammerPatch
     {
-        private const string GoldenHammerPrefabName = "Golden_Hammer_Ygg";
+        private const string GoldenHammerPrefabName = "Golden_Hammer_Selririo";
         private const string VanillaHammerPrefabName = "Hammer";
         /// <summary>
         /// Set only after every required step succeeds. Until then, each hooked Awake tries again.
