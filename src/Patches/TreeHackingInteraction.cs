@@ -1,3 +1,4 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace BeastRunes.Patches
@@ -173,6 +174,99 @@ namespace BeastRunes.Patches
             TreeHackingSystem.TryGetCrosshairPoint(player, collider, out Vector3 crosshairPoint);
             TreeHackingSystem.Begin(this, collider, crosshairPoint, player, axe);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// One point goes on each collider and forwards to the root's Target with its own collider, so
+    /// reach is measured to the part being aimed at.
+    /// </summary>
+    public sealed class TreeHackingInteractionPoint : MonoBehaviour, Hoverable, Interactable
+    {
+        public TreeHackingInteraction Target;
+
+        public string GetHoverName() => Target != null ? Target.GetHoverName(GetComponent<Collider>()) : string.Empty;
+
+        public string GetHoverText() => Target != null ? Target.GetHoverText(GetComponent<Collider>()) : string.Empty;
+
+        public bool Interact(Humanoid user, bool hold, bool alt) => Target != null && Target.Interact(user, hold, alt, GetComponent<Collider>());
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    }
+
+    /// <summary>
+    /// Installs the interaction on every tree and log prefab, and a point on each of its colliders.
+    /// </summary>
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
+    [HarmonyPriority(Priority.Last)]
+    internal static class BeastRunes_ZNetScene_Awake_TreeHackingPatch
+    {
+        private static void Postfix(ZNetScene __instance)
+        {
+            if (__instance == null || __instance.m_prefabs == null)
+                return;
+
+            int installed = 0;
+            foreach (GameObject prefab in __instance.m_prefabs)
+            {
+                if (prefab == null || (prefab.GetComponent<TreeBase>() == null && prefab.GetComponent<TreeLog>() == null))
+                    continue;
+
+                TreeHackingInteraction interaction = prefab.GetComponent<TreeHackingInteraction>();
+                if (interaction == null)
+                    interaction = prefab.AddComponent<TreeHackingInteraction>();
+
+                foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(true))
+                {
+                    TreeHackingInteractionPoint point = collider.GetComponent<TreeHackingInteractionPoint>();
+                    if (point == null)
+                        point = collider.gameObject.AddComponent<TreeHackingInteractionPoint>();
+                    point.Target = interaction;
+                }
+
+                installed++;
+            }
+
+            TreeHackingHealthHud.Preload();
+            BeastRunesPlugin.BeastRunesLogger.LogInfo($"TreeHacking installed on {installed} tree and log prefab(s).");
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), "Update")]
+    internal static class BeastRunes_Player_Update_TreeHackingPatch
+    {
+        private static void Postfix(Player __instance)
+        {
+            if (__instance == null || __instance != Player.m_localPlayer)
+                return;
+
+            TreeHackingSystem.Tick();
+            TreeHackingSystem.TickPendingEquipmentRestore(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), "OnDestroy")]
+    internal static class BeastRunes_Player_Destroy_TreeHackingPatch
+    {
+        private static void Prefix(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer)
+                TreeHackingSystem.Cancel(false);
+        }
+    }
+
+    /// <summary>
+    /// With the axe combo off, an automatic swing forgets the previous attack, so the chain starts
+    /// again at its first attack.
+    /// </summary>
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
+    internal static class BeastRunes_Humanoid_StartAttack_TreeHackingPatch
+    {
+        private static void Prefix(Humanoid __instance, ref Attack ___m_previousAttack)
+        {
+            if (__instance == Player.m_localPlayer && TreeHackingSystem.IsAutoChoppingWithAxe() &&
+                Registration.Config.EnableAxeCombo != null && !Registration.Config.EnableAxeCombo.Value)
+                ___m_previousAttack = null;
         }
     }
 }
