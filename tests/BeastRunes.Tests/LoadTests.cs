@@ -31,9 +31,9 @@ namespace BeastRunes.Tests
             Assert.EndsWith("Need a knife", bush.GetHoverText());
 
             Assert.NotNull(Registration.Item.Golden_Hammer_Selririo);
-            Assert.True(World.Logged("ToolOfTheTrade 1.0.2 loaded successfully."));
-            Assert.True(World.Logged("Using AssetBundle: beastrunes"));
-            Assert.DoesNotContain(World.Log.ToArray(), l => l.StartsWith("[Error") || l.StartsWith("Exception"));
+            Assert.Contains(_world.StartLog, l => l.Contains("ToolOfTheTrade 1.0.2 loaded successfully."));
+            Assert.Contains(_world.StartLog, l => l.Contains("Using AssetBundle: beastrunes"));
+            Assert.DoesNotContain(_world.StartLog, l => l.StartsWith("[Error") || l.StartsWith("Exception"));
         }
     }
 }

@@ -22,6 +22,8 @@ namespace BeastRunes.Tests
         public static readonly List<string> Log = new List<string>();
         public readonly BeastRunesPlugin Plugin;
         public readonly Player Player;
+        /// <summary>The log as it stood when the start was done.</summary>
+        public readonly string[] StartLog;
 
         public World()
         {
@@ -37,6 +39,7 @@ namespace BeastRunes.Tests
 
             Player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = Player;
+            lock (Log) StartLog = Log.ToArray();
         }
 
         /// <summary>Makes a scene object as the game loads one: fields first, then Awake.</summary>
