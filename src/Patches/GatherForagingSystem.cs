@@ -732,7 +732,7 @@ namespace BeastRunes.Patches
 
         public static void Tick()
         {
-            if (!Active || _session == null)
+            if (_session == null)
                 return;
 
             // The pose is reapplied every tick to hold the crouch and position while the session

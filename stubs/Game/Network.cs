@@ -99,7 +99,7 @@ public class ZRpc
     private static object Read(ZPackage pkg, Type type) =>
         type == typeof(ZPackage) ? pkg.ReadPackage() :
         type == typeof(string) ? pkg.ReadString() :
-        type == typeof(long) ? pkg.ReadLong() : pkg.ReadInt();
+        type == typeof(long) ? pkg.ReadLong() : (object)pkg.ReadInt();
 }
 
 public class ZNetPeer

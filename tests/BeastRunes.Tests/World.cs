@@ -34,8 +34,9 @@ namespace BeastRunes.Tests
 
             new GameObject("MessageHud").AddComponent<MessageHud>();
             new GameObject("GameCamera").AddComponent<GameCamera>();
+            GameObject[] scenePrefabs = { Prefab("forge", typeof(CraftingStation)), Prefab("blackforge", typeof(CraftingStation)), Prefab("sfx_build_cultivator") };
             Wake<ObjectDB>(db => db.m_items.AddRange(new[] { "Coins", "KnifeChitin", "KnifeSkollAndHati", "Stone", "BeltStrength", "TrophyGoblinKing", "Silver" }.Select(n => Prefab(n, typeof(ItemDrop)))));
-            Wake<ZNetScene>(scene => scene.m_prefabs.AddRange(new[] { Prefab("forge", typeof(CraftingStation)), Prefab("blackforge", typeof(CraftingStation)), Prefab("sfx_build_cultivator") }));
+            Wake<ZNetScene>(scene => scene.m_prefabs.AddRange(scenePrefabs));
 
             Player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = Player;
