@@ -64,9 +64,10 @@ namespace BepInEx
             }
         }
 
+        /// <summary>Runs what was queued before this frame; what those calls queue waits for the next.</summary>
         private void Update()
         {
-            while (Queue.TryDequeue(out Action action)) action();
+            for (int count = Queue.Count; count > 0 && Queue.TryDequeue(out Action action); count--) action();
         }
 
         private sealed class Dispatcher : ISynchronizeInvoke

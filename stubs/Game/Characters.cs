@@ -68,7 +68,6 @@ public class ItemDrop : MonoBehaviour
         {
             None,
             Material,
-            OneHandedWeapon,
             Tool
         }
 

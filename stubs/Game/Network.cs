@@ -59,8 +59,6 @@ public class ZRpc
         b.m_remote = a;
     }
 
-    public bool IsConnected() => m_remote != null;
-
     public void Close()
     {
         if (m_remote != null) m_remote.m_remote = null;

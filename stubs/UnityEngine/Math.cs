@@ -73,9 +73,9 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 
+    /// <summary>Only saved and put back by GUI code; the stand-in draws nothing with it.</summary>
     public struct Matrix4x4
     {
-        public float m00, m11, m22, m33;
     }
 
     public struct Bounds

@@ -254,7 +254,6 @@ namespace UnityEngine
     {
         public static event Action<string> Logged;
 
-        public static void Log(object message) => Logged?.Invoke(message?.ToString());
         public static void LogError(object message) => Logged?.Invoke("Error: " + message);
         public static void LogException(Exception exception) => Logged?.Invoke("Exception: " + exception);
     }
