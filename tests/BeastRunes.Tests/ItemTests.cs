@@ -45,11 +45,7 @@ namespace BeastRunes.Tests
                 "DragonSlayer_Chest_Selririo=Golden Indestructable Armor",
                 "DragonSlayer_Legs_Selririo=Golden Indestructable Armor",
             }.Select(n => n.Split('=')).ToDictionary(n => n[0], n => n[1]);
-            // A new wake, as the fixture's ObjectDB woke before the station prefabs were made.
-            ObjectDB before = ObjectDB.instance;
-            ObjectDB db = WakeDB(Vanilla);
-            ObjectDB.instance = before;
-            Object.Destroy(db.gameObject);
+            ObjectDB db = ObjectDB.instance;
             foreach (var (prefab, english) in names)
             {
                 GameObject item = db.GetItemPrefab(prefab);
