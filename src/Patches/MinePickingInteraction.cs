@@ -130,6 +130,9 @@ public sealed class MinePickingInteraction : MonoBehaviour
 
         if (!MinePickingSystem.IsColliderNearby(player, collider))
         {
+            // No session will start, so the pickaxe just equipped is put back as a stop would.
+            MinePickingSystem.RestoreOriginalEquipment(player, pickaxe);
+
             if (MessageHud.instance != null)
             {
                 MessageHud.instance.ShowMessage(

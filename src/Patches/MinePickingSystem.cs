@@ -296,7 +296,7 @@ internal static class MinePickingSystem
         _equipmentCaptured = true;
     }
 
-    private static void RestoreOriginalEquipment(Player player)
+    internal static void RestoreOriginalEquipment(Player player, ItemDrop.ItemData pickaxe)
     {
         // Equipment is restored only if this session equipped the pickaxe itself. Otherwise the
         // captured state is just discarded.
@@ -310,8 +310,8 @@ internal static class MinePickingSystem
         {
             // The pickaxe is unequipped before the original weapon is re-equipped. With no
             // original weapon, the hands are left empty.
-            if (_pickaxe != null && player.IsItemEquiped(_pickaxe))
-                player.UnequipItem(_pickaxe, true);
+            if (pickaxe != null && player.IsItemEquiped(pickaxe))
+                player.UnequipItem(pickaxe, true);
 
             if (_originalWeapon != null)
                 player.EquipItem(_originalWeapon, true);
@@ -325,8 +325,8 @@ internal static class MinePickingSystem
         }
 
         // Check the pickaxe back into the Beast Runes Pickaxe Slot
-        if (_pickaxeCheckedOutFromToolSlot && _pickaxe != null)
-            ToolSlots.ReturnPickaxeToSlot(player, _pickaxe);
+        if (_pickaxeCheckedOutFromToolSlot && pickaxe != null)
+            ToolSlots.ReturnPickaxeToSlot(player, pickaxe);
 
         ClearEquipmentState();
     }
@@ -731,7 +731,7 @@ internal static class MinePickingSystem
 
         // Restore reads _pickaxe and the flags, so it must run before the fields are cleared.
         Player player = _player;
-        RestoreOriginalEquipment(player);
+        RestoreOriginalEquipment(player, _pickaxe);
 
         _target = null;
         _collider = null;

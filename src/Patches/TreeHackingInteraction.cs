@@ -162,6 +162,8 @@ namespace BeastRunes.Patches
 
             if (!TreeHackingSystem.IsColliderNearby(player, collider))
             {
+                // No hack will start, so the axe just equipped is put back as after a stop.
+                TreeHackingSystem.QueueOriginalEquipmentRestore(player, axe);
                 if (MessageHud.instance != null)
                 {
                     MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "Move closer to start hacking");

@@ -101,13 +101,15 @@ namespace BeastRunes.Patches
             _originalWeapon = null;
             _axeWasAutoEquipped = false;
             _equipmentCaptured = false;
-            _axeCheckedOutFromToolSlot = false;
-            _restoreEquipmentPending = false;
+            // An axe the slot refused stays checked out, and the pending restore tries its
+            // return again on later ticks.
+            _restoreEquipmentPending = _axeCheckedOutFromToolSlot;
             _restoreNotBefore = 0f;
             _restoreGiveUpAt = 0f;
 
-            // A running hack still reads _player and _axe in Tick, so they are kept while Active.
-            if (!Active)
+            // A running hack still reads _player and _axe in Tick, so they are kept while Active,
+            // and the retried return needs them too.
+            if (!Active && !_axeCheckedOutFromToolSlot)
             {
                 _player = null;
                 _axe = null;
@@ -570,8 +572,11 @@ namespace BeastRunes.Patches
             _player.SetLookDir(direction.normalized, 0.08f);
         }
 
-        private static void QueueOriginalEquipmentRestore()
+        internal static void QueueOriginalEquipmentRestore(Player player, ItemDrop.ItemData axe)
         {
+            _player = player;
+            _axe = axe;
+
             // If the player already had the axe equipped, leave their build untouched.
             if (!_equipmentCaptured || !_axeWasAutoEquipped || _player == null)
             {
@@ -715,7 +720,7 @@ namespace BeastRunes.Patches
             TreeHackingHealthHud.Hide();
             // Must run while _target is still set. That makes ClearOriginalEquipment keep _player
             // and _axe, which the pending restore needs.
-            QueueOriginalEquipmentRestore();
+            QueueOriginalEquipmentRestore(_player, _axe);
 
             _target = null;
             _collider = null;
