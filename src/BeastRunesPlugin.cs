@@ -93,8 +93,7 @@ namespace BeastRunes
             Registration.Config.RegisterAllConfigs(Config, ModGUID);
 
             // Patch
-            Assembly assemblyPatches = Assembly.GetExecutingAssembly();
-            _harmony.PatchAll(assemblyPatches);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             SetupWatcher();
 
@@ -253,7 +252,7 @@ namespace BeastRunes
         /// <summary>
         /// 10,000,000 ticks of 100 ns each is one second.
         /// </summary>
-        private const long RELOAD_DELAY = 10000000; // One second
+        private const long RELOAD_DELAY = TimeSpan.TicksPerSecond;
         private FileSystemWatcher _watcher;
         private DateTime _lastConfigReloadTime = DateTime.Now;
         private readonly object _reloadLock = new object();
