@@ -13,7 +13,7 @@ namespace BeastRunes
         /// </summary>
         static void Prefix(ZNetPeer peer, ref ZNet __instance)
         {
-            peer.m_rpc.Register<ZPackage>($"{BeastRunesPlugin.ModName}_VersionCheck", RpcHandlers.RPC_WaitForMe_Version);
+            peer.m_rpc.Register<ZPackage>($"{BeastRunesPlugin.ModName}_VersionCheck", RpcHandlers.RPC_VersionCheck);
 
             ZPackage zpackage = new ZPackage();
             zpackage.Write(BeastRunesPlugin.ModVersion);
@@ -85,7 +85,7 @@ namespace BeastRunes
         /// text for the connect-error screen. Only the server sends the error or marks the peer
         /// valid.
         /// </summary>
-        public static void RPC_WaitForMe_Version(ZRpc rpc, ZPackage pkg)
+        public static void RPC_VersionCheck(ZRpc rpc, ZPackage pkg)
         {
             string version = pkg.ReadString();
             if (version != BeastRunesPlugin.ModVersion)
