@@ -4,9 +4,6 @@ using UnityEngine.UI;
 
 namespace BeastRunes.Patches
 {
-    // =========================
-    // HUD
-    // =========================
     internal sealed class GatherForagingHudBehaviour : MonoBehaviour
     {
         private bool _visible;

@@ -5,10 +5,6 @@ using UnityEngine;
 
 namespace BeastRunes.Patches
 {
-    // =========================
-    // Pickable input patch
-    // =========================
-
     /// <summary>
     /// Intercepts the local player's forage interaction and starts a gather
     /// work session instead of picking immediately.

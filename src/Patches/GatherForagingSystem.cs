@@ -337,9 +337,9 @@ namespace BeastRunes.Patches
 
             _gatherKnife = selected;
 
-            ItemDrop.ItemData currentWeapon = player.GetCurrentWeapon();
+            ItemDrop.ItemData originalWeapon = player.GetCurrentWeapon();
 
-            bool selectedAlreadyEquipped = currentWeapon == selected ||
+            bool selectedAlreadyEquipped = originalWeapon == selected ||
                                            player.IsItemEquiped(selected);
 
             // A fallback knife already in hand is left alone. _knifeWasAutoEquipped stays false,
@@ -360,8 +360,6 @@ namespace BeastRunes.Patches
                 _gatherKnife = null;
                 return null;
             }
-
-            ItemDrop.ItemData originalWeapon = player.GetCurrentWeapon();
 
             try
             {
@@ -666,9 +664,6 @@ namespace BeastRunes.Patches
                 // The first Player in the argument list wins.
                 if (args[i] is Player player)
                     return player;
-
-                if (args[i] is Humanoid humanoid && humanoid is Player humanoidPlayer)
-                    return humanoidPlayer;
             }
 
             return null;
