@@ -150,7 +150,7 @@ namespace BeastRunes.Patches
             if (Matches(prefabName, "KnifeBlackMetal"))
                 return BlackMetalKnifeDuration;
 
-            if (Matches(prefabName, "KnifeSkollaAndHati"))
+            if (Matches(prefabName, "KnifeSkollAndHati"))
                 return SkollAndHatiDuration;
 
             if (Matches(prefabName, "KnifeSkollAndHatiGold"))
@@ -166,7 +166,7 @@ namespace BeastRunes.Patches
 
             string prefabName = GetKnifePrefabName(knife);
 
-            if (Matches(prefabName, "KnifeSkollaAndHati") ||
+            if (Matches(prefabName, "KnifeSkollAndHati") ||
                 Matches(prefabName, "KnifeSkollAndHatiGold"))
             {
                 return true;
