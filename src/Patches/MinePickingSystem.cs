@@ -230,10 +230,10 @@ internal static class MinePickingSystem
             if (equipped != null && equipped != best && player.IsItemEquiped(equipped))
                 player.UnequipItem(equipped, true);
 
-            bool equipped_result = player.EquipItem(best, true);
+            bool equipResult = player.EquipItem(best, true);
             // EquipItem returning false is not treated as failure if the item ended up equipped or
             // held anyway.
-            bool success = equipped_result || player.IsItemEquiped(best) || player.GetCurrentWeapon() == best;
+            bool success = equipResult || player.IsItemEquiped(best) || player.GetCurrentWeapon() == best;
 
             if (!success)
             {
@@ -349,8 +349,6 @@ internal static class MinePickingSystem
                item.HavePrimaryAttack() &&
                (!item.m_shared.m_useDurability || item.m_durability > 0f);
     }
-
-
 
     private static float GetInteractionReach()
     {
@@ -625,10 +623,10 @@ internal static class MinePickingSystem
 
         // The crosshair hit is used if the crosshair is on the new collider. Otherwise the closest
         // point to the player is used.
-        if (!TryGetCrosshairPoint(_player, _collider, out var point2))
-            point2 = _collider.ClosestPoint(_player.GetCenterPoint());
+        if (!TryGetCrosshairPoint(_player, _collider, out var surfacePoint))
+            surfacePoint = _collider.ClosestPoint(_player.GetCenterPoint());
 
-        _localSurfacePoint = _collider.transform.InverseTransformPoint(point2);
+        _localSurfacePoint = _collider.transform.InverseTransformPoint(surfacePoint);
 
         BeastRunesPlugin.BeastRunesLogger.LogInfo(
             $"Mining target transitioned to '{_target.gameObject.name}'.");
@@ -730,8 +728,7 @@ internal static class MinePickingSystem
             $"Stopped mining '{targetName}'.");
 
         // Restore reads _pickaxe and the flags, so it must run before the fields are cleared.
-        Player player = _player;
-        RestoreOriginalEquipment(player, _pickaxe);
+        RestoreOriginalEquipment(_player, _pickaxe);
 
         _target = null;
         _collider = null;
