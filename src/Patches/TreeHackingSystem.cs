@@ -210,51 +210,51 @@ namespace BeastRunes.Patches
             // If a valid axe is preassigned to a tool slot, keep it out of the inventory while
             // it is equipped. Falling back to an ordinary pickaxe or other unrelated tool would
             // remove the protected axe from the slot and make the hot-return feature ineffective.
-            ItemDrop.ItemData fallback = null;
+            ItemDrop.ItemData axe = null;
             ItemDrop.ItemData reserved = ToolSlots.PeekAxe();
             if (IsUsableAxe(reserved))
             {
-                fallback = ToolSlots.CheckoutAxe(player);
-                if (fallback != null && IsUsableAxe(fallback))
+                axe = ToolSlots.CheckoutAxe(player);
+                if (axe != null && IsUsableAxe(axe))
                 {
                     _axeCheckedOutFromToolSlot = true;
                     // Short-circuits, so EquipItem is called only when the axe is not already in
                     // hand.
-                    if (player.GetCurrentWeapon() == fallback || player.IsItemEquiped(fallback) || player.EquipItem(fallback, true))
+                    if (player.GetCurrentWeapon() == axe || player.IsItemEquiped(axe) || player.EquipItem(axe, true))
                     {
                         // Marked as auto-equipped whenever it came out of the tool slot, even if
                         // it was already held. This ensures the restore path runs and hands the
                         // axe back to its slot.
                         _axeWasAutoEquipped = true;
-                        return fallback;
+                        return axe;
                     }
 
                     // Do not leave the exact axe unresolved. It will be found again on the next
                     // attempt and this avoids a delayed/repeated equip failing to remove the item
                     // from its fixed slot.
-                    ToolSlots.ReturnAxeToSlot(player, fallback);
+                    ToolSlots.ReturnAxeToSlot(player, axe);
                     _axeCheckedOutFromToolSlot = false;
-                    fallback = null;
+                    axe = null;
                 }
             }
 
-            fallback = FindUsableAxeFallback(player);
-            if (fallback == null)
+            axe = FindUsableAxeFallback(player);
+            if (axe == null)
             {
                 return null;
             }
 
             // An inventory axe that is already equipped leaves _axeWasAutoEquipped false, so no
             // weapon restore is queued later.
-            if (player.GetCurrentWeapon() == fallback || player.IsItemEquiped(fallback))
+            if (player.GetCurrentWeapon() == axe || player.IsItemEquiped(axe))
             {
-                return fallback;
+                return axe;
             }
 
             // Equip the inventory axe through the regular equip path and restore any
             // previous weapon if that fails.
             Inventory inventory = player.GetInventory();
-            if (inventory == null || !inventory.ContainsItem(fallback))
+            if (inventory == null || !inventory.ContainsItem(axe))
             {
                 BeastRunesPlugin.BeastRunesLogger.LogWarning("[TreeHacking] Inventory fallback axe was found but is no longer in the player's inventory.");
                 return null;
@@ -266,15 +266,15 @@ namespace BeastRunes.Patches
             {
                 // The current weapon is unequipped first, and it is re-equipped below if the axe
                 // cannot be equipped.
-                if (previousWeapon != null && previousWeapon != fallback && player.IsItemEquiped(previousWeapon))
+                if (previousWeapon != null && previousWeapon != axe && player.IsItemEquiped(previousWeapon))
                 {
                     player.UnequipItem(previousWeapon, true);
                 }
 
-                bool attemptedEquip = player.EquipItem(fallback, true);
+                bool attemptedEquip = player.EquipItem(axe, true);
                 // EquipItem's result alone is not trusted. The item counts as equipped if any of
                 // the three checks says so.
-                bool equipped = attemptedEquip || player.IsItemEquiped(fallback) || player.GetCurrentWeapon() == fallback;
+                bool equipped = attemptedEquip || player.IsItemEquiped(axe) || player.GetCurrentWeapon() == axe;
                 if (!equipped)
                 {
                     // The previous weapon is re-equipped only if it is still in the inventory.
@@ -283,7 +283,7 @@ namespace BeastRunes.Patches
                         player.EquipItem(previousWeapon, true);
                     }
 
-                    BeastRunesPlugin.BeastRunesLogger.LogWarning("[TreeHacking] Failed equipping inventory fallback axe '" + fallback.m_shared.m_name + "'.");
+                    BeastRunesPlugin.BeastRunesLogger.LogWarning("[TreeHacking] Failed equipping inventory fallback axe '" + axe.m_shared.m_name + "'.");
                     return null;
                 }
             }
@@ -307,8 +307,8 @@ namespace BeastRunes.Patches
             }
 
             _axeWasAutoEquipped = true;
-            BeastRunesPlugin.BeastRunesLogger.LogDebug("[TreeHacking] Equipped inventory fallback axe '" + fallback.m_shared.m_name + "'.");
-            return fallback;
+            BeastRunesPlugin.BeastRunesLogger.LogDebug("[TreeHacking] Equipped inventory fallback axe '" + axe.m_shared.m_name + "'.");
+            return axe;
         }
 
         private static bool IsUsableAxe(ItemDrop.ItemData item)
@@ -801,7 +801,7 @@ namespace BeastRunes.Patches
         private float _lastRenderedHealth = -1f;
         private Color _lastRenderedColor = Color.clear;
 
-        private readonly Color _fullColor = new Color(1.0f, 1.0f, 1.0f, 1f);
+        private readonly Color _fullColor = Color.white;
         private readonly Color _midColor = new Color(1.0f, 0.78f, 0.18f, 1f);
         private readonly Color _lowColor = new Color(1.0f, 0.35f, 0.07f, 1f);
         private readonly Color _backgroundColor = new Color(1f, 1f, 1f, 0.18f);
